@@ -97,6 +97,7 @@ namespace QuateRix
                         }
                     using (var res = req.GetResponse()) { }
                 });
+                tick(new Dictionary<string, object> { ["state"] = "up", ["mbps"] = r.Up ?? 0, ["pct"] = 100, ["up"] = r.Up, ["down"] = r.Down, ["server"] = r.Server });
                 r.Stop = cancel ? "user" : r.Down == null ? "error" : "done";
                 return r;
             }
@@ -145,7 +146,7 @@ namespace QuateRix
                 {
                     ["state"] = state, ["mbps"] = Math.Round(mbps, 1),
                     ["pct"] = pct0 + (int)Math.Min(45, ms * 45 / PhaseMs),
-                    ["ping"] = r.Ping, ["jitter"] = r.Jitter, ["down"] = r.Down,
+                    ["ping"] = r.Ping, ["jitter"] = r.Jitter, ["down"] = r.Down, ["server"] = r.Server,
                 });
             }
             long total = Interlocked.Read(ref bytes);
