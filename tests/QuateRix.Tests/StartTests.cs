@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using QuateRix;
+using Xunit;
+
+public class StartTests
+{
+    [Fact]
+    public void CpuScoreIsStoredAndShown()
+    {
+        var f = Host.Open(true);
+        try
+        {
+            new MainForm.Bridge(f).CpuBench();
+            var tests = Host.Field<TestResults>(f, "tests");
+            var cpu = Host.Wait(delegate { return tests.Cpu; }, 60);
+            Assert.True(cpu.ScoreSingle > 0);
+            Assert.True(cpu.ScoreMulti > 0);
+            Assert.Equal("done", cpu.Stop);
+            Assert.Contains("점수 한 코어 " + cpu.ScoreSingle, Html.TestRows(tests)[0].Value);
+        }
+        finally { f.Close(); }
+    }
+
+    [Fact]
+    public void AdviceWaitsForTheScanThenAdvises()
+    {
+        var f = Host.Open(true);
+        try
+        {
+            var b = new MainForm.Bridge(f);
+            b.Rescan();
+            Host.Wait(delegate { return Host.Field<PcReport>(f, "report"); }, 120);
+            // Unknown keys are dropped; with no speed test yet, "net" asks for one.
+            string html = System.Net.WebUtility.HtmlDecode(b.Advise("net, zz"));
+            Assert.Contains("인터넷 속도를 아직 안 쟀어요", html);
+            Assert.Equal(new List<string> { "net" }, Host.Field<TestResults>(f, "tests").Symptoms);
+        }
+        finally { f.Close(); }
+    }
+}
