@@ -1,7 +1,9 @@
 // Opens MainForm as the program does and pumps its message loop while a test waits.
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using QuateRix;
 using Xunit;
@@ -35,5 +37,18 @@ static class Host
     public static T Field<T>(MainForm f, string name)
     {
         return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+    }
+
+    /// <summary>Points the WMI stand-in at a copy of stubs/pc.json, changed by edit, with its
+    /// event times moved to two days ago so they stay within the last 30 days.</summary>
+    public static void UseData(Func<string, string> edit)
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "stubs", "pc.json"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+        string json = Regex.Replace(File.ReadAllText(Path.Combine(dir, "stubs", "pc.json")), "\"TimeGenerated\": \"\\d{14}",
+            "\"TimeGenerated\": \"" + DateTime.UtcNow.AddDays(-2).ToString("yyyyMMddHHmmss"));
+        string path = Path.Combine(Path.GetTempPath(), "quaterix-pc.json");
+        File.WriteAllText(path, edit(json));
+        Environment.SetEnvironmentVariable("QUATERIX_WMI_DATA", path);
     }
 }
