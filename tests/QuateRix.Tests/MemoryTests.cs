@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web.Script.Serialization;
+using QuateRix;
+using Xunit;
+
+public class MemoryTests
+{
+    [Fact]
+    public void MemInfoGivesThisMachinesMemoryAndTwoPassesFindNoErrors()
+    {
+        var f = Host.Open(true);
+        try
+        {
+            var b = new MainForm.Bridge(f);
+            var info = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(b.MemInfo());
+            long kb = long.Parse(File.ReadLines("/proc/meminfo").First().Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries)[1]);
+            Assert.Equal(kb / 1024, System.Convert.ToInt64(info["total"]));
+            Assert.True(System.Convert.ToInt64(info["free"]) > 256);
+            Assert.InRange(System.Convert.ToInt64(info["free"]) - System.Convert.ToInt64(info["max"]), 960, 1088);
+
+            b.MemStart(256, 2);
+            var r = Host.Wait(delegate { return Host.Field<TestResults>(f, "tests").Mem; }, 120);
+            Assert.Equal(2, r.PassesDone);
+            Assert.Equal(0, r.Errors);
+            Assert.Equal("done", r.Stop);
+            Assert.True(r.WriteMBs > 0 && r.ReadMBs > 0);
+        }
+        finally { f.Close(); }
+    }
+
+    [Fact]
+    public void CancelEndsTheRunWithUser()
+    {
+        var t = new MemTest();
+        var r = t.Run(1024, 8, delegate { t.Cancel(); });
+        Assert.Equal("user", r.Stop);
+        Assert.True(r.PassesDone < 8);
+    }
+
+    [Fact]
+    public void StressStopsAtTheHeatLimitOfTheThermalZone()
+    {
+        // 3632 tenths of a kelvin are 90.05 °C.
+        Host.UseData(delegate(string j) { return j.Replace("\"CurrentTemperature\": 3282", "\"CurrentTemperature\": 3632"); });
+        var f = Host.Open(true);
+        try
+        {
+            new MainForm.Bridge(f).CpuStart(60);
+            var tests = Host.Field<TestResults>(f, "tests");
+            var r = Host.Wait(delegate { return tests.Cpu; }, 60);
+            Assert.Equal("heat", r.Stop);
+            Assert.Equal(90.1, r.MaxTemp);
+            Assert.True(r.Seconds < 10);
+        }
+        finally { f.Close(); }
+    }
+}
