@@ -21,7 +21,7 @@ namespace QuateRix
         /// </summary>
         private static string Post(string action, string json)
         {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://dorratro.example/check/api.php?a=" + action);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("QUATERIX_API") ?? "https://dorratro.example/check/api.php") + "?a=" + action);
             req.Method = "POST";
             req.ContentType = "application/json; charset=utf-8";
             req.UserAgent = "QuateRix/2.0.0";

@@ -2,6 +2,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -43,12 +45,39 @@ static class Host
     /// event times moved to two days ago so they stay within the last 30 days.</summary>
     public static void UseData(Func<string, string> edit)
     {
-        string dir = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "stubs", "pc.json"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-        string json = Regex.Replace(File.ReadAllText(Path.Combine(dir, "stubs", "pc.json")), "\"TimeGenerated\": \"\\d{14}",
+        string json = Regex.Replace(File.ReadAllText(Path.Combine(Stubs, "pc.json")), "\"TimeGenerated\": \"\\d{14}",
             "\"TimeGenerated\": \"" + DateTime.UtcNow.AddDays(-2).ToString("yyyyMMddHHmmss"));
         string path = Path.Combine(Path.GetTempPath(), "quaterix-pc.json");
         File.WriteAllText(path, edit(json));
         Environment.SetEnvironmentVariable("QUATERIX_WMI_DATA", path);
+    }
+
+    static string Stubs
+    {
+        get
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs", "pc.json"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return Path.Combine(dir, "stubs");
+        }
+    }
+
+    static string saved;
+
+    /// <summary>Starts stubs/server.py once on a free port and points QUATERIX_API and
+    /// QUATERIX_SPEEDTEST at it; gives the folder where it stores saved bodies.</summary>
+    public static string Server()
+    {
+        if (saved != null) return saved;
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        string folder = Path.Combine(Path.GetTempPath(), "quaterix-saved-" + port);
+        // tests/run stops it when the run ends.
+        Process.Start(new ProcessStartInfo("python3", Path.Combine(Stubs, "server.py") + " " + port + " " + folder)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        Environment.SetEnvironmentVariable("QUATERIX_API", "http://127.0.0.1:" + port + "/check/api.php");
+        Environment.SetEnvironmentVariable("QUATERIX_SPEEDTEST", "http://127.0.0.1:" + port + "/speed/");
+        Wait(delegate { try { new TcpClient("127.0.0.1", port).Close(); return folder; } catch (SocketException) { return null; } }, 10);
+        return saved = folder;
     }
 }
