@@ -52,15 +52,18 @@ static class Host
         Environment.SetEnvironmentVariable("QUATERIX_WMI_DATA", path);
     }
 
-    static string Stubs
+    /// <summary>The checkout's folder, found upwards from the test assembly.</summary>
+    public static string Root
     {
         get
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs", "pc.json"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            return Path.Combine(dir, "stubs");
+            return dir;
         }
     }
+
+    static string Stubs { get { return Path.Combine(Root, "stubs"); } }
 
     static string saved;
 
