@@ -46,9 +46,9 @@ public class PageTests
             Assert.Equal(new object[] { "100%", "오류 없이 끝났어요." }, new[] { seen["memBar"], seen["memMsg"] });
             Assert.EndsWith("MB (1/1회)", (string)seen["memDone"]);
             Assert.True((int)seen["memOptions"] > 0 && (int)seen["disks"] == 2);
-            Assert.Equal("한 코어 점수를 재는 중이에요…", seen["cpuMsg"]);
-            Assert.Equal("512 MB/s", seen["diskSeq"]);
-            Assert.Equal(new object[] { "12ms", "내려받는 속도를 재는 중이에요… 30%" }, new[] { seen["netPing"], seen["netMsg"] });
+            Assert.Equal(new object[] { "한 코어 점수를 재는 중이에요…", "812" }, new[] { seen["cpuMsg"], seen["cpuSingle"] });
+            Assert.Equal(new object[] { "512 MB/s", "msg bad", "표면 검사가 끝났어요." }, new[] { seen["diskSeq"], seen["diskSurface"], seen["diskEnd"] });
+            Assert.Equal(new object[] { "12ms", "내려받는 속도를 재는 중이에요… 30%", "93.4 Mbps" }, new[] { seen["netPing"], seen["netMsg"], seen["netDown"] });
             Assert.Equal("저장하지 못했어요.", seen["saveMsg"]);
             Assert.Equal("msg bad", seen["gpuMsg"]);
 

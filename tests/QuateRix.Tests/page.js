@@ -32,10 +32,18 @@ window.addEventListener('load', function () {
     see('memMsg', 'memMsg'); see('memOptions', 'memSize', 'length');
     onCpu({ state: 'bench', text: '한 코어 점수를 재는 중이에요…', pct: 40 });
     see('cpuMsg', 'cpuMsg');
+    onCpu({ state: 'end', text: '점수를 쟀어요.', level: 'ok', single: 812, multi: 5120 });
+    see('cpuSingle', 'cpuSingle');
     onDisk({ state: 'speed', pct: 50, seq: 512.4 });
     see('diskSeq', 'dSeq');
+    onDisk({ state: 'surface', cells: [[0, 0], [1, 4]], pct: 40, speed: 120, eta: 75, slow: 0, veryslow: 0, errors: 1 });
+    see('diskSurface', 'diskMsg', 'className');
+    onDisk({ state: 'end', text: '표면 검사가 끝났어요.', level: 'bad' });
+    see('diskEnd', 'diskMsg');
     onNet({ state: 'down', mbps: 93.4, pct: 30, ping: 12.3, jitter: 1.5, server: '127.0.0.1' });
     see('netPing', 'nPing'); see('netMsg', 'netMsg');
+    onNet({ state: 'end', text: '내려받기 93.4 Mbps예요.', level: 'ok', down: 93.4 });
+    see('netDown', 'nDown');
     saveFail('저장하지 못했어요.');
     see('saveMsg', 'saveMsg');
 
