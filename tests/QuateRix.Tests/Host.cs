@@ -36,6 +36,28 @@ static class Host
         throw new TimeoutException("nothing after " + seconds + " s");
     }
 
+    /// <summary>Runs act and gives the text of the message box it shows, read and closed by a
+    /// timer in that box's own loop (Mono's MessageBoxForm keeps it in msgbox_text); null when
+    /// none is shown.</summary>
+    public static string MessageText(Action act)
+    {
+        string shown = null;
+        var timer = new Timer { Interval = 200 };
+        timer.Tick += delegate
+        {
+            foreach (Form m in Application.OpenForms)
+                if (m.GetType().Name == "MessageBoxForm")
+                {
+                    shown = (string)m.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m);
+                    timer.Stop(); m.Close(); return;
+                }
+        };
+        timer.Start();
+        act();
+        timer.Dispose();
+        return shown;
+    }
+
     public static T Field<T>(MainForm f, string name)
     {
         return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);

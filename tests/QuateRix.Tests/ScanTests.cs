@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Net;
+using System.Windows.Forms;
 using QuateRix;
 using Xunit;
 
@@ -12,7 +13,8 @@ public class ScanTests
         var f = Host.Open(true);
         try
         {
-            new MainForm.Bridge(f).Rescan();
+            var b = new MainForm.Bridge(f);
+            b.Rescan();
             var r = Host.Wait(delegate { return Host.Field<PcReport>(f, "report"); }, 120);
             Assert.Equal("15U50N", r.PcModel);
             Assert.Equal(new List<string>(), r.Unread);
@@ -20,7 +22,8 @@ public class ScanTests
             string html = WebUtility.HtmlDecode(Html.DiagResult(r, findings, new TestResults(), null));
             Assert.Contains("15U50N", html);
             Assert.Contains("72% (새것 대비)", html);
-            string text = Evaluator.PlainText(r, findings, new TestResults(), null);
+            b.Copy();
+            string text = Clipboard.GetText();
             Assert.Contains("블루스크린 (최근 30일): 1번", text);
             Assert.Contains("WDC WD10SPZX-22Z10T0", text);
         }

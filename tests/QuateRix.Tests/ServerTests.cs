@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Windows.Forms;
 using QuateRix;
 using Xunit;
@@ -26,25 +25,11 @@ public class ServerTests
             Assert.Contains("15U50N", File.ReadAllText(Path.Combine(folder, code + ".json")));
             var findings = Host.Field<List<Finding>>(f, "findings");
             Assert.Contains(code, WebUtility.HtmlDecode(Html.DiagResult(report, findings, new TestResults(), code)));
-            Assert.Equal("진단번호: " + code, Evaluator.PlainText(report, findings, new TestResults(), code).Split('\n')[1].Trim());
-
+            Assert.Equal("진단번호와 결과를 복사했어요.", Host.MessageText(b.Copy));
+            Assert.Equal("진단번호: " + code, Clipboard.GetText().Split('\n')[1].Trim());
             // Mono has no shell handler for addresses here, so OpenUrl shows its fallback message
-            // with the address; a timer in that message box's loop reads and closes it.
-            string shown = null;
-            var timer = new Timer { Interval = 200 };
-            timer.Tick += delegate
-            {
-                foreach (Form m in Application.OpenForms)
-                    if (m.GetType().Name == "MessageBoxForm")
-                    {
-                        shown = (string)m.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m);
-                        timer.Stop(); m.Close(); return;
-                    }
-            };
-            timer.Start();
-            b.Remote();
-            timer.Dispose();
-            Assert.EndsWith("https://dorratro.example/remote/?diagnosis=" + code, shown);
+            // with the address.
+            Assert.EndsWith("https://dorratro.example/remote/?diagnosis=" + code, Host.MessageText(b.Remote));
         }
         finally { f.Close(); }
     }

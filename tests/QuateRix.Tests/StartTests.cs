@@ -37,4 +37,19 @@ public class StartTests
         }
         finally { f.Close(); }
     }
+
+    [Fact]
+    public void ElevationWaitsWhileATestRuns()
+    {
+        var f = Host.Open(false);
+        try
+        {
+            var b = new MainForm.Bridge(f);
+            b.MemStart(1024, 50);
+            Host.Wait(delegate { var m = Host.Field<MemTest>(f, "mem"); return m != null && m.Running ? m : null; }, 30);
+            Assert.Equal("돌고 있는 검사를 멈춘 뒤에 눌러 주세요.", Host.MessageText(b.Elevate));
+            b.MemStop();
+        }
+        finally { f.Close(); }
+    }
 }
