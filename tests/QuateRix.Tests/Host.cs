@@ -58,6 +58,13 @@ static class Host
         return shown;
     }
 
+    /// <summary>Starts a scan as the page's 다시 점검 button does and gives its report.</summary>
+    public static PcReport Scan(MainForm.Bridge b, MainForm f)
+    {
+        b.Rescan();
+        return Wait(delegate { return Field<PcReport>(f, "report"); }, 120);
+    }
+
     public static T Field<T>(MainForm f, string name)
     {
         return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);

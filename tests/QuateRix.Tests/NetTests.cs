@@ -15,8 +15,7 @@ public class NetTests
         try
         {
             var b = new MainForm.Bridge(f);
-            b.Rescan();
-            var report = Host.Wait(delegate { return Host.Field<PcReport>(f, "report"); }, 120);
+            var report = Host.Scan(b, f);
             b.NetStart();
             var tests = Host.Field<TestResults>(f, "tests");
             var r = Host.Wait(delegate { return tests.Net; }, 60);

@@ -22,8 +22,7 @@ public class PageTests
         try
         {
             var b = new MainForm.Bridge(f);
-            b.Rescan();
-            var report = Host.Wait(delegate { return Host.Field<PcReport>(f, "report"); }, 120);
+            var report = Host.Scan(b, f);
             var tests = Host.Field<TestResults>(f, "tests");
             var ticks = new List<string>();
             new MemTest().Run(256, 1, delegate(Dictionary<string, object> d) { ticks.Add(json.Serialize(d)); });

@@ -14,8 +14,7 @@ public class ScanTests
         try
         {
             var b = new MainForm.Bridge(f);
-            b.Rescan();
-            var r = Host.Wait(delegate { return Host.Field<PcReport>(f, "report"); }, 120);
+            var r = Host.Scan(b, f);
             Assert.Equal("15U50N", r.PcModel);
             Assert.Equal(new List<string>(), r.Unread);
             var findings = Evaluator.Evaluate(r);

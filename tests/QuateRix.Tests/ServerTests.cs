@@ -18,8 +18,7 @@ public class ServerTests
         try
         {
             var b = new MainForm.Bridge(f);
-            b.Rescan();
-            var report = Host.Wait(delegate { return Host.Field<PcReport>(f, "report"); }, 120);
+            var report = Host.Scan(b, f);
             b.Save();
             string code = Host.Wait(delegate { return Host.Field<string>(f, "savedCode"); }, 30);
             Assert.Contains("15U50N", File.ReadAllText(Path.Combine(folder, code + ".json")));

@@ -28,8 +28,7 @@ public class StartTests
         try
         {
             var b = new MainForm.Bridge(f);
-            b.Rescan();
-            Host.Wait(delegate { return Host.Field<PcReport>(f, "report"); }, 120);
+            Host.Scan(b, f);
             // Unknown keys are dropped; with no speed test yet, "net" asks for one.
             string html = System.Net.WebUtility.HtmlDecode(b.Advise("net, zz"));
             Assert.Contains("인터넷 속도를 아직 안 쟀어요", html);
