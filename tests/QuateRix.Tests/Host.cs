@@ -1,5 +1,6 @@
 // Opens MainForm as the program does and pumps its message loop while a test waits.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -36,20 +37,19 @@ static class Host
         throw new TimeoutException("nothing after " + seconds + " s");
     }
 
-    /// <summary>Runs act and gives the text of the message box it shows, read and closed by a
-    /// timer in that box's own loop (Mono's MessageBoxForm keeps it in msgbox_text); null when
-    /// none is shown.</summary>
-    public static string MessageText(Action act)
+    /// <summary>Runs act and gives the texts of the message boxes it shows, each read and closed
+    /// by a timer in that box's own loop (Mono's MessageBoxForm keeps it in msgbox_text).</summary>
+    public static List<string> MessageTexts(Action act)
     {
-        string shown = null;
+        var shown = new List<string>();
         var timer = new Timer { Interval = 200 };
         timer.Tick += delegate
         {
             foreach (Form m in Application.OpenForms)
                 if (m.GetType().Name == "MessageBoxForm")
                 {
-                    shown = (string)m.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m);
-                    timer.Stop(); m.Close(); return;
+                    shown.Add((string)m.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m));
+                    m.Close(); return;
                 }
         };
         timer.Start();

@@ -31,6 +31,19 @@ public class MemoryTests
     }
 
     [Fact]
+    public void WindowsMemoryDiagnosisAsksFirst()
+    {
+        var f = Host.Open(true);
+        try
+        {
+            // The question is closed unanswered, so nothing is started and no second box follows.
+            var shown = Host.MessageTexts(new MainForm.Bridge(f).MdSched);
+            Assert.StartsWith("윈도우 메모리 진단을 열까요?", shown.Single());
+        }
+        finally { f.Close(); }
+    }
+
+    [Fact]
     public void CancelEndsTheRunWithUser()
     {
         var t = new MemTest();

@@ -24,11 +24,11 @@ public class ServerTests
             Assert.Contains("15U50N", File.ReadAllText(Path.Combine(folder, code + ".json")));
             var findings = Host.Field<List<Finding>>(f, "findings");
             Assert.Contains(code, WebUtility.HtmlDecode(Html.DiagResult(report, findings, new TestResults(), code)));
-            Assert.Equal("진단번호와 결과를 복사했어요.", Host.MessageText(b.Copy));
+            Assert.Equal(new[] { "진단번호와 결과를 복사했어요." }, Host.MessageTexts(b.Copy));
             Assert.Equal("진단번호: " + code, Clipboard.GetText().Split('\n')[1].Trim());
             // Mono has no shell handler for addresses here, so OpenUrl shows its fallback message
             // with the address.
-            Assert.EndsWith("https://dorratro.example/remote/?diagnosis=" + code, Host.MessageText(b.Remote));
+            Assert.EndsWith("https://dorratro.example/remote/?diagnosis=" + code, Host.MessageTexts(b.Remote).Single());
         }
         finally { f.Close(); }
     }

@@ -22,6 +22,33 @@ public class StartTests
     }
 
     [Fact]
+    public void StressKeepsTheScoresAndTheUserStopsIt()
+    {
+        Host.UseData(delegate(string j) { return j; });
+        var f = Host.Open(true);
+        try
+        {
+            var b = new MainForm.Bridge(f);
+            b.CpuBench();
+            var tests = Host.Field<TestResults>(f, "tests");
+            var cpu = Host.Wait(delegate { return tests.Cpu; }, 60);
+            int? single = cpu.ScoreSingle;
+            b.CpuStart(60);
+            Host.Wait(delegate { return tests.Cpu.MaxTemp != null ? tests.Cpu : null; }, 30);
+            b.CpuStop();
+            Host.Wait(delegate { return tests.Cpu.Stop == "user" ? tests.Cpu : null; }, 30);
+            Assert.Equal(single, tests.Cpu.ScoreSingle);
+            Assert.Equal(0, tests.Cpu.Errors);
+            Assert.True(tests.Cpu.Seconds < 30);
+            // 3282 tenths of a kelvin in the sample data are 55°C.
+            var row = Html.TestRows(tests)[0];
+            Assert.Contains("점수 한 코어 " + single, row.Value);
+            Assert.Equal("중간에 멈춤 · 최고 55°C", row.Detail);
+        }
+        finally { f.Close(); }
+    }
+
+    [Fact]
     public void AdviceWaitsForTheScanThenAdvises()
     {
         var f = Host.Open(true);
@@ -46,7 +73,7 @@ public class StartTests
             var b = new MainForm.Bridge(f);
             b.MemStart(1024, 50);
             Host.Wait(delegate { var m = Host.Field<MemTest>(f, "mem"); return m != null && m.Running ? m : null; }, 30);
-            Assert.Equal("돌고 있는 검사를 멈춘 뒤에 눌러 주세요.", Host.MessageText(b.Elevate));
+            Assert.Equal(new[] { "돌고 있는 검사를 멈춘 뒤에 눌러 주세요." }, Host.MessageTexts(b.Elevate));
             b.MemStop();
         }
         finally { f.Close(); }
