@@ -12,7 +12,9 @@ public class DiskTests
     /// <summary>A folder of disk images for the kernel32 stand-in, each of the given size.</summary>
     static string Images(params long[] sizes)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "quaterix-disks-" + Guid.NewGuid().ToString("N"));
+        // One folder, made anew for each test.
+        string dir = Path.Combine(Path.GetTempPath(), "quaterix-test-disks");
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
         Directory.CreateDirectory(dir);
         for (int i = 0; i < sizes.Length; i++)
             using (var s = File.Create(Path.Combine(dir, "PhysicalDrive" + i))) s.SetLength(sizes[i]);
