@@ -94,6 +94,14 @@ static class Host
 
     static string Stubs { get { return Path.Combine(Root, "stubs"); } }
 
+    /// <summary>A port on 127.0.0.1 that nothing listens on now.</summary>
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        return port;
+    }
+
     static string saved;
 
     /// <summary>Starts stubs/server.py once on a free port and points QUATERIX_API and
@@ -101,8 +109,7 @@ static class Host
     public static string Server()
     {
         if (saved != null) return saved;
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = FreePort();
         string folder = Path.Combine(Path.GetTempPath(), "quaterix-saved-" + port);
         // tests/run stops it when the run ends.
         Process.Start(new ProcessStartInfo("python3", Path.Combine(Stubs, "server.py") + " " + port + " " + folder)

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -64,8 +63,7 @@ public class PageTests
     /// <summary>Serves the page on 127.0.0.1 to headless Chromium and gives what it posts to /done.</summary>
     static string Chromium(string page)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = Host.FreePort();
         var http = new HttpListener();
         http.Prefixes.Add("http://127.0.0.1:" + port + "/");
         http.Start();

@@ -5,24 +5,7 @@ using Xunit;
 public class StartTests
 {
     [Fact]
-    public void CpuScoreIsStoredAndShown()
-    {
-        var f = Host.Open(true);
-        try
-        {
-            new MainForm.Bridge(f).CpuBench();
-            var tests = Host.Field<TestResults>(f, "tests");
-            var cpu = Host.Wait(delegate { return tests.Cpu; }, 60);
-            Assert.True(cpu.ScoreSingle > 0);
-            Assert.True(cpu.ScoreMulti > 0);
-            Assert.Equal("done", cpu.Stop);
-            Assert.Contains("점수 한 코어 " + cpu.ScoreSingle, Html.TestRows(tests)[0].Value);
-        }
-        finally { f.Close(); }
-    }
-
-    [Fact]
-    public void StressKeepsTheScoresAndTheUserStopsIt()
+    public void CpuScoreIsStoredAndShownAndStressKeepsItTillTheUserStops()
     {
         Host.UseData(delegate(string j) { return j; });
         var f = Host.Open(true);
@@ -32,6 +15,11 @@ public class StartTests
             b.CpuBench();
             var tests = Host.Field<TestResults>(f, "tests");
             var cpu = Host.Wait(delegate { return tests.Cpu; }, 60);
+            Assert.True(cpu.ScoreSingle > 0);
+            Assert.True(cpu.ScoreMulti > 0);
+            Assert.Equal("done", cpu.Stop);
+            Assert.Contains("점수 한 코어 " + cpu.ScoreSingle, Html.TestRows(tests)[0].Value);
+
             int? single = cpu.ScoreSingle;
             b.CpuStart(60);
             Host.Wait(delegate { return tests.Cpu.MaxTemp != null ? tests.Cpu : null; }, 30);
