@@ -14,13 +14,14 @@ namespace QuateRix
     static class Program
     {
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             if (IsAdmin()) { Application.Run(new MainForm(true, false)); return; }
-            // A started elevated copy takes over; a declined or failed request runs this one.
-            if (StartElevated()) return;
+            // A started elevated copy takes over; a declined or failed request runs this one, and so
+            // does a copy started elevated that still lacks the rights (so it never asks again).
+            if (Array.IndexOf(args, ElevatedArg) < 0 && StartElevated()) return;
             Application.Run(new MainForm(false, true));
         }
 
@@ -30,12 +31,15 @@ namespace QuateRix
             catch { return false; }
         }
 
+        /// <summary>Marks on its command line the copy that StartElevated starts.</summary>
+        const string ElevatedArg = "--elevated";
+
         /// <summary>Restarts this program through the runas verb; false when declined or failed.</summary>
         static bool StartElevated()
         {
             try
             {
-                Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true, Verb = "runas" });
+                Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true, Verb = "runas", Arguments = ElevatedArg });
                 return true;
             }
             catch (Win32Exception) { return false; }
