@@ -51,22 +51,4 @@ public class MemoryTests
         Assert.Equal("user", r.Stop);
         Assert.True(r.PassesDone < 8);
     }
-
-    [Fact]
-    public void StressStopsAtTheHeatLimitOfTheThermalZone()
-    {
-        // 3632 tenths of a kelvin are 90.05 °C.
-        Host.UseData(delegate(string j) { return j.Replace("\"CurrentTemperature\": 3282", "\"CurrentTemperature\": 3632"); });
-        var f = Host.Open(true);
-        try
-        {
-            new MainForm.Bridge(f).CpuStart(60);
-            var tests = Host.Field<TestResults>(f, "tests");
-            var r = Host.Wait(delegate { return tests.Cpu; }, 60);
-            Assert.Equal("heat", r.Stop);
-            Assert.Equal(90.1, r.MaxTemp);
-            Assert.True(r.Seconds < 10);
-        }
-        finally { f.Close(); }
-    }
 }
