@@ -6,6 +6,7 @@
  * logical processor. Stress keeps the same workers running and samples the shared Sensors reading
  * once a second. From each sample it updates peaks and clock-drop state on the result and reports
  * through the tick callback, until a cancel, the heat limit or the time limit stops it.
+ * A Cancel during either Rate of Bench ends it as a user stop with no multi-core score.
  */
 using System;
 using System.Collections.Generic;
@@ -40,6 +41,11 @@ namespace QuateRix
         /// ends; volatile so the worker loops see the change.
         /// </summary>
         volatile bool cancel;
+        /// <summary>
+        /// Set by Cancel alone, so Bench can tell a user stop from the window ends that also set
+        /// cancel.
+        /// </summary>
+        volatile bool stopped;
         public bool Running { get; private set; }
 
         long blocks, errors;
@@ -51,7 +57,7 @@ namespace QuateRix
 
         public CpuTest(Sensors s) { sensors = s; }
 
-        public void Cancel() { cancel = true; }
+        public void Cancel() { cancel = true; stopped = true; }
 
         // Fixed floating point + integer mix. Same input must give the same result,
         // so a fault shows as an error rather than a faster score.
@@ -108,7 +114,7 @@ namespace QuateRix
 
         public CpuResult Bench(Action<string, int> progress)
         {
-            Running = true; cancel = false; blocks = 0; errors = 0;
+            stopped = false; Running = true; cancel = false; blocks = 0; errors = 0;
             try
             {
                 reference = Work(0);
@@ -116,10 +122,11 @@ namespace QuateRix
 
                 progress("한 코어 점수를 재는 중", 10);
                 r.ScoreSingle = (int)Math.Round(Rate(1, 4000) * 10);
-                if (cancel && r.ScoreSingle == 0) { r.Stop = "user"; return r; }
+                if (stopped) { r.Stop = "user"; return r; }
 
                 progress("여러 코어 점수를 재는 중", 55);
                 r.ScoreMulti = (int)Math.Round(Rate(Environment.ProcessorCount, 4000) * 10);
+                if (stopped) { r.ScoreMulti = null; r.Stop = "user"; return r; }
                 // Only the multi-core errors remain here, because Rate clears the counter when it
                 // starts.
                 r.Errors = errors;

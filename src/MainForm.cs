@@ -251,15 +251,18 @@ namespace QuateRix
             {
                 // Only scores and thread count are merged into an existing CPU result, so fields
                 // from an earlier stress run survive; Stop becomes done only when nothing had set
-                // it.
+                // it. The merge runs on the form thread, which reads the result to show and save it.
                 CpuResult r = t.IsFaulted ? null : t.Result;
                 if (r != null && r.ScoreMulti.HasValue)
                 {
-                    if (tests.Cpu == null) tests.Cpu = new CpuResult();
-                    tests.Cpu.ScoreSingle = r.ScoreSingle;
-                    tests.Cpu.ScoreMulti = r.ScoreMulti;
-                    tests.Cpu.Threads = r.Threads;
-                    if (tests.Cpu.Stop == null) tests.Cpu.Stop = "done";
+                    Ui(delegate
+                    {
+                        if (tests.Cpu == null) tests.Cpu = new CpuResult();
+                        tests.Cpu.ScoreSingle = r.ScoreSingle;
+                        tests.Cpu.ScoreMulti = r.ScoreMulti;
+                        tests.Cpu.Threads = r.Threads;
+                        if (tests.Cpu.Stop == null) tests.Cpu.Stop = "done";
+                    });
                     Send("onCpu", End("한 코어 " + r.ScoreSingle + "점, 전체 코어(" + r.Threads + "개) " + r.ScoreMulti + "점이에요. 이 프로그램으로 잰 점수끼리 비교할 수 있어요.", "ok",
                         new Dictionary<string, object> { { "single", r.ScoreSingle }, { "multi", r.ScoreMulti } }));
                     Ui(ShowDiag);

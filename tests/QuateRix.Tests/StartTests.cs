@@ -12,8 +12,16 @@ public class StartTests
         try
         {
             var b = new MainForm.Bridge(f);
-            b.CpuBench();
             var tests = Host.Field<TestResults>(f, "tests");
+            // A stop while the one-core score is measured ends the bench with no score stored.
+            var cpuTest = Host.Field<CpuTest>(f, "cpu");
+            b.CpuBench();
+            Host.Wait(delegate { return cpuTest.Running ? cpuTest : null; }, 30);
+            b.CpuStop();
+            Host.Wait(delegate { return cpuTest.Running ? null : cpuTest; }, 30);
+            Assert.Throws<System.TimeoutException>(delegate { Host.Wait(delegate { return tests.Cpu; }, 1); });
+
+            b.CpuBench();
             var cpu = Host.Wait(delegate { return tests.Cpu; }, 60);
             Assert.True(cpu.ScoreSingle > 0);
             Assert.True(cpu.ScoreMulti > 0);
