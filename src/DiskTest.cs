@@ -336,7 +336,7 @@ namespace QuateRix
             r.Cells = Cells;
             // quick mode reads only the first 4 MB of each section, so the grid still
             // spans the whole drive.
-            long sec = usable / 400 / MB * MB;   // section size
+            long sec = usable / Cells / MB * MB;   // section size
             // Keeps at least one megabyte per section, e.g. 476,939 usable MB gives 1192 MB
             // sections.
             if (sec < MB) sec = MB;
@@ -345,7 +345,7 @@ namespace QuateRix
             long total = 0;
             // Expected bytes for the pass, used for pct and eta: whole sections when full, 4 MB
             // per section otherwise.
-            long est = full ? sec * 400 : 400 * 4 * MB;
+            long est = full ? sec * Cells : Cells * 4 * MB;
             var run = Stopwatch.StartNew();
 
             for (int i = 0; i < Cells && !cancel; i++)

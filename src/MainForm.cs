@@ -115,7 +115,7 @@ namespace QuateRix
             // Each sample is serialized and handed to the page's mon function through Ui, so it
             // runs on the form thread whatever thread raises the event; samples before the page
             // script exists fail silently inside Js.
-            sensors.Sample += (Action<SensorSample>)delegate(SensorSample smp)
+            sensors.Sample += delegate(SensorSample smp)
             {
                 Ui(delegate { Js("mon", json.Serialize(smp.ToJson())); });
             };
@@ -291,7 +291,7 @@ namespace QuateRix
                 // drop, then an internal error stop, and only then success.
                 if (r.Stop == "heat")
                 {
-                    text = "온도가 " + (90).ToString() + "°C에 닿아 자동으로 멈췄어요. CPU 쿨러·서멀구리스·먼지를 확인해 보세요.";
+                    text = "온도가 " + CpuTest.HeatLimit + "°C에 닿아 자동으로 멈췄어요. CPU 쿨러·서멀구리스·먼지를 확인해 보세요.";
                     level = "bad";
                 }
                 else if (r.Errors > 0)
@@ -426,7 +426,7 @@ namespace QuateRix
             var list = drives.Select(delegate(DiskDrive d)
             {
                 // Size is rounded to whole GB for the page.
-                return (Dictionary<string, object>)new Dictionary<string, object>
+                return new Dictionary<string, object>
                 {
                     { "index", d.Index }, { "model", d.Model }, { "media", d.Media }, { "bus", d.Bus },
                     { "size", Math.Round(d.SizeGB) }, { "system", d.IsSystem }

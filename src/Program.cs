@@ -4,7 +4,6 @@
  * so. OpenUrl and RestartAsAdmin serve the page's remote-support and elevation buttons.
  */
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Windows.Forms;
@@ -42,7 +41,6 @@ namespace QuateRix
                 Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true, Verb = "runas", Arguments = ElevatedArg });
                 return true;
             }
-            catch (Win32Exception) { return false; }
             catch (Exception) { return false; }
         }
 
