@@ -376,8 +376,8 @@ namespace QuateRix
                 ["cpu_threads"] = r.CpuThreads,
                 ["cpu_mhz"] = r.CpuMHz,
                 ["cpu_load"] = r.CpuLoad,
-                ["temp_c"] = rnd.Invoke(r.TempC),
-                ["ram_gb"] = rnd.Invoke(r.RamTotalGB ?? r.RamVisibleGB),
+                ["temp_c"] = rnd(r.TempC),
+                ["ram_gb"] = rnd(r.RamTotalGB ?? r.RamVisibleGB),
                 ["ram_used_pct"] = r.RamUsedPct,
                 ["ram_slots"] = r.RamSlots,
                 ["ram"] = r.Ram.Take(8).Select(m => (object)new Dictionary<string, object> { ["slot"] = m.Slot, ["gb"] = m.GB, ["mhz"] = m.MHz, ["type"] = m.Type, ["maker"] = m.Maker, ["part"] = m.Part }).ToList(),
@@ -425,7 +425,7 @@ namespace QuateRix
                     ["os"] = r.OsName == null ? null : r.OsName + (r.OsVersion != null ? " " + r.OsVersion : ""),
                     ["browser"] = "PC 점검 프로그램 2.0.0",
                     ["cores"] = r.CpuThreads,
-                    ["memory_gb"] = rnd.Invoke(r.RamTotalGB ?? r.RamVisibleGB),
+                    ["memory_gb"] = rnd(r.RamTotalGB ?? r.RamVisibleGB),
                     ["gpu"] = r.Gpus.FirstOrDefault()?.Name,
                     ["language"] = CultureInfo.CurrentUICulture.Name,
                 },
@@ -453,34 +453,34 @@ namespace QuateRix
             if (t.Cpu != null) h["cpu"] = new Dictionary<string, object>
             {
                 ["single"] = t.Cpu.ScoreSingle, ["multi"] = t.Cpu.ScoreMulti, ["threads"] = t.Cpu.Threads,
-                ["seconds"] = t.Cpu.Seconds, ["errors"] = t.Cpu.Errors, ["max_temp"] = rnd.Invoke(t.Cpu.MaxTemp),
+                ["seconds"] = t.Cpu.Seconds, ["errors"] = t.Cpu.Errors, ["max_temp"] = rnd(t.Cpu.MaxTemp),
                 ["clock_drop"] = t.Cpu.ClockDrop, ["stop"] = t.Cpu.Stop
             };
             if (t.Gpu != null) h["gpu"] = new Dictionary<string, object>
             {
-                ["avg_fps"] = rnd.Invoke(t.Gpu.AvgFps), ["min_fps"] = rnd.Invoke(t.Gpu.MinFps),
-                ["seconds"] = t.Gpu.Seconds, ["level"] = t.Gpu.Level, ["max_temp"] = rnd.Invoke(t.Gpu.MaxTemp),
+                ["avg_fps"] = rnd(t.Gpu.AvgFps), ["min_fps"] = rnd(t.Gpu.MinFps),
+                ["seconds"] = t.Gpu.Seconds, ["level"] = t.Gpu.Level, ["max_temp"] = rnd(t.Gpu.MaxTemp),
                 ["renderer"] = t.Gpu.Renderer, ["stop"] = t.Gpu.Stop
             };
             if (t.Mem != null) h["mem"] = new Dictionary<string, object>
             {
                 ["mb"] = t.Mem.MB, ["passes"] = t.Mem.PassesDone, ["errors"] = t.Mem.Errors,
-                ["write_mbs"] = rnd.Invoke(t.Mem.WriteMBs), ["read_mbs"] = rnd.Invoke(t.Mem.ReadMBs),
+                ["write_mbs"] = rnd(t.Mem.WriteMBs), ["read_mbs"] = rnd(t.Mem.ReadMBs),
                 ["stop"] = t.Mem.Stop
             };
             if (t.Disks.Count > 0) h["disks"] = t.Disks.Take(8).Select(x => (object)new Dictionary<string, object>
             {
                 // Latency keeps two decimals, while throughput and IOPS are rounded to one.
                 ["index"] = x.Index, ["model"] = x.Model, ["media"] = x.Media, ["mode"] = x.Mode,
-                ["seq_mbs"] = rnd.Invoke(x.SeqMBs), ["iops"] = rnd.Invoke(x.Iops),
+                ["seq_mbs"] = rnd(x.SeqMBs), ["iops"] = rnd(x.Iops),
                 ["lat_ms"] = x.LatMs.HasValue ? (object)Math.Round(x.LatMs.Value, 2) : null,
                 ["cells"] = x.Cells, ["slow"] = x.Slow, ["very_slow"] = x.VerySlow, ["errors"] = x.Errors,
-                ["checked_gb"] = rnd.Invoke(x.CheckedGB), ["stop"] = x.Stop
+                ["checked_gb"] = rnd(x.CheckedGB), ["stop"] = x.Stop
             }).ToList();
             if (t.Net != null) h["net"] = new Dictionary<string, object>
             {
-                ["down"] = rnd.Invoke(t.Net.Down), ["up"] = rnd.Invoke(t.Net.Up),
-                ["ping"] = rnd.Invoke(t.Net.Ping), ["jitter"] = rnd.Invoke(t.Net.Jitter), ["server"] = t.Net.Server,
+                ["down"] = rnd(t.Net.Down), ["up"] = rnd(t.Net.Up),
+                ["ping"] = rnd(t.Net.Ping), ["jitter"] = rnd(t.Net.Jitter), ["server"] = t.Net.Server,
             };
             return h;
         }

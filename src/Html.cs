@@ -288,9 +288,9 @@ namespace QuateRix
         public static List<Finding> TestRows(TestResults t)
         {
             var list = new List<Finding>();
-            // N1 rounds to a whole number using .NET's default round-half-to-even, so 2.5 prints 2
-            // and 3.5 prints 4; a missing value prints "?".
-            Func<double?, string> N1 = v => v.HasValue ? Math.Round(v.Value).ToString("0") : "?";
+            // Whole rounds using .NET's default round-half-to-even, so 2.5 prints 2 and 3.5 prints
+            // 4; a missing value prints "?".
+            Func<double?, string> Whole = v => v.HasValue ? Math.Round(v.Value).ToString("0") : "?";
 
             // Each test section is optional: a null result adds no row, and an empty Disks list
             // adds none either.
@@ -306,7 +306,7 @@ namespace QuateRix
                 // leading separator.
                 if (c.ScoreMulti.HasValue)
                     val = (val.Length > 0 ? val + " · " : "") + "점수 한 코어 " + c.ScoreSingle + " / 전체 " + c.ScoreMulti;
-                var det = TestResults.StopText(c.Stop) + (c.MaxTemp.HasValue ? " · 최고 " + N1(c.MaxTemp) + "°C" : "") + (c.ClockDrop ? " · CPU 속도가 크게 떨어짐" : "");
+                var det = TestResults.StopText(c.Stop) + (c.MaxTemp.HasValue ? " · 최고 " + Whole(c.MaxTemp) + "°C" : "") + (c.ClockDrop ? " · CPU 속도가 크게 떨어짐" : "");
                 // Calculation errors or a heat stop rank as danger (3); a large clock drop alone
                 // ranks as caution (2); anything else is normal.
                 int lv = c.Errors > 0 || c.Stop == "heat" ? 3 : c.ClockDrop ? 2 : 0;
@@ -319,8 +319,8 @@ namespace QuateRix
                 // below half the average: an average of 60 with a minimum of 25 gives 2, and a
                 // minimum of 35 gives 0. A minimum of 0 never triggers caution.
                 int lv = g.Stop == "heat" ? 3 : g.MinFps > 0 && g.MinFps < g.AvgFps * 0.5 ? 2 : 0;
-                list.Add(new Finding("테스트", "그래픽 3D 부하", "평균 " + N1(g.AvgFps) + " FPS, 최저 " + N1(g.MinFps) + " FPS",
-                    TestResults.StopText(g.Stop) + " · " + g.Seconds + "초" + (g.MaxTemp.HasValue ? " · 최고 " + N1(g.MaxTemp) + "°C" : "") +
+                list.Add(new Finding("테스트", "그래픽 3D 부하", "평균 " + Whole(g.AvgFps) + " FPS, 최저 " + Whole(g.MinFps) + " FPS",
+                    TestResults.StopText(g.Stop) + " · " + g.Seconds + "초" + (g.MaxTemp.HasValue ? " · 최고 " + Whole(g.MaxTemp) + "°C" : "") +
                     (string.IsNullOrEmpty(g.Renderer) ? "" : " · " + g.Renderer), lv));
             }
             if (t.Mem != null)
@@ -329,14 +329,14 @@ namespace QuateRix
                 // Shows the tested size in GB to one decimal, so 8192 MB shows 8 and 3000 MB shows
                 // 2.9. Any memory error marks the row as danger.
                 list.Add(new Finding("테스트", "메모리 검사", Math.Round(m.MB / 1024.0, 1) + "GB × " + m.PassesDone + "회, 틀린 곳 " + m.Errors + "건",
-                    TestResults.StopText(m.Stop) + " · 쓰기 " + N1(m.WriteMBs) + " / 읽기 " + N1(m.ReadMBs) + " MB/s", m.Errors > 0 ? 3 : 0));
+                    TestResults.StopText(m.Stop) + " · 쓰기 " + Whole(m.WriteMBs) + " / 읽기 " + Whole(m.ReadMBs) + " MB/s", m.Errors > 0 ? 3 : 0));
             }
             foreach (var d in t.Disks)
             {
                 // Speed runs are always level 1 (note), whatever their numbers; only surface scans
                 // are graded.
                 if (d.Mode == "speed")
-                    list.Add(new Finding("테스트", "디스크 " + d.Index + " 속도", "연속 읽기 " + N1(d.SeqMBs) + " MB/s · 무작위 " + N1(d.Iops) + " IOPS",
+                    list.Add(new Finding("테스트", "디스크 " + d.Index + " 속도", "연속 읽기 " + Whole(d.SeqMBs) + " MB/s · 무작위 " + Whole(d.Iops) + " IOPS",
                         d.Model + " · 응답 " + (d.LatMs.HasValue ? Math.Round(d.LatMs.Value, 2) + "ms" : "?") + " · " + TestResults.StopText(d.Stop), 1));
                 else
                 {
@@ -354,7 +354,7 @@ namespace QuateRix
             if (t.Net != null)
             {
                 var n = t.Net;
-                list.Add(new Finding("테스트", "인터넷 속도", "내려받기 " + N1(n.Down) + " / 올리기 " + N1(n.Up) + " Mbps",
+                list.Add(new Finding("테스트", "인터넷 속도", "내려받기 " + Whole(n.Down) + " / 올리기 " + Whole(n.Up) + " Mbps",
                     "응답 " + (n.Ping.HasValue ? Math.Round(n.Ping.Value, 1) + "ms" : "?") + " · 흔들림 " + (n.Jitter.HasValue ? Math.Round(n.Jitter.Value, 1) + "ms" : "?") + " · " + n.Server, 1));
             }
             return list;
