@@ -218,7 +218,7 @@ function fillMem() {
     if (m.max >= 256 && sizes.indexOf(m.max) < 0) { var x = document.createElement('option'); x.value = m.max; x.text = '최대 ' + num(m.max / 1024, 1) + 'GB'; sel.appendChild(x); }
     sel.value = keep || (m.max >= 1024 ? '1024' : sel.options.length ? sel.options[0].value : '');
     if (!sel.value && sel.options.length) sel.selectedIndex = 0;
-    dis(['memGo'], sel.options.length === 0 || (memRunning));
+    dis(['memGo'], sel.options.length === 0 || memRunning);
 }
 var memRunning = false;
 function memStart() {
